@@ -1,5 +1,4 @@
 using System;
-using WebServicesAbstractClient;
 using Xunit;
 
 namespace WebServicesAbstractClient.Tests

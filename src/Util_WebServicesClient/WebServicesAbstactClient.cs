@@ -130,9 +130,7 @@ namespace WebServicesAbstractClient
                     cPar.WarningLevel = 4;  // Set the level at which the compiler
                                             // should start displaying warnings.
 
-                    CompilerResults cResults = new CompilerResults(new TempFileCollection());
-
-                    cResults = csp.CompileAssemblyFromDom(cPar, new CodeCompileUnit[] { ccu } );
+                    CompilerResults cResults = csp.CompileAssemblyFromDom(cPar, new CodeCompileUnit[] { ccu } );
                     assembly = cResults.CompiledAssembly;
                     
                     this.service = assembly.GetType(service_name);

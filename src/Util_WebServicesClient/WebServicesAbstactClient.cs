@@ -171,13 +171,11 @@ namespace WebServicesAbstractClient
 
         public System.Type[] GetAvailableTypes()
         {
-            System.Type[] a = this.assembly.GetExportedTypes();
-            return a;
+            return this.assembly.GetExportedTypes();
         }
         public bool IsTypeAvailableInService(System.Type t)
         {
-            System.Type[] a = this.assembly.GetExportedTypes();
-            foreach (System.Type T in a)
+            foreach (System.Type T in this.assembly.GetExportedTypes())
                 if (T == t) return true;
             return false;
         }

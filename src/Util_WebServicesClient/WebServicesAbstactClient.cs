@@ -206,21 +206,21 @@ namespace WebServicesAbstractClient
 
         public string GetMethodNamesForObject(object o)
         {
-            MethodInfo[] pi = o.GetType().GetMethods();
+            MethodInfo[] methods = o.GetType().GetMethods();
             string str = "";
-            for (int i = 0; i < pi.Length; i++)
+            for (int i = 0; i < methods.Length; i++)
             {
-                str += (str == "" ? "" : ",") + pi[i].Name + "|" + pi[i].ReturnType.Name;
+                str += (str == "" ? "" : ",") + methods[i].Name + "|" + methods[i].ReturnType.Name;
             }
             return str;
         }
 
         public string GetMethodParameterTypesForObject(object o, string MethodName)
         {
-            MethodInfo[] pi = o.GetType().GetMethods();
+            MethodInfo[] methods = o.GetType().GetMethods();
             string str = "";
 
-            foreach (MethodInfo m in pi)
+            foreach (MethodInfo m in methods)
             {
                 if (m.Name == MethodName)
                 {
